@@ -41,7 +41,7 @@ internal sealed class Overlay : IDisposable
     var w = new Thread (Loop) { IsBackground = true, Name = "game overlay" };
     // The window and its message loop live on this dedicated STA thread; the window only goes away
     // through messages pumped here.
-    w.SetApartmentState (ApartmentState.STA);
+    w.TrySetApartmentState (ApartmentState.STA);
     w.Start ();
     // The first tick waits a second and then one comes every 500 ms on a thread-pool thread, not
     // on the window thread, so _hwnd can still be 0 while Loop is starting up.
