@@ -82,7 +82,7 @@ internal sealed class BackEnd : IMobileBackEnd, IBackEnd
         Methods.GamesShow => Task.FromResult<object?>(_games.Show(Read<GameId>(param).Id)),
         Methods.GamesSet => Task.FromResult<object?>(_games.Set(Read<GamesSet>(param))),
         Methods.GamesClose => Task.FromResult<object?>(_running.Close(Read<GameId>(param).Id)),
-        Methods.GamesRescan => Task.Run<object?>(() => { _games.Rescan(); return null; }),
+        Methods.GamesRescan => Task.Run<object?>(() => { _games.Rescan(); return (object?)null; }),
         Methods.GamesLaunchers => Do(Launchers.List()),
         Methods.GamesOpenLauncher => Task.FromResult<object?>(Launchers.Open(Read<LauncherId>(param).Id)),
         Methods.GamesArt => Do(_art.Search(Read<GamesArtAsk>(param))),

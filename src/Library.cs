@@ -122,7 +122,7 @@ internal sealed class Library
             libraries.AddRange(folders.Values.OfType<Vdf>().Select(l => l.Str("path")).OfType<string>());
         var games = new List<Found>();
         // Steam lists its own folder as a library too.
-        foreach (var library in libraries.DistinctBy(l => Path.GetFullPath(l).TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase))
+        foreach (var library in libraries.Select(Path.GetFullPath).DistinctBy(l => l.TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase))
         {
             var apps = Path.Combine(library, "steamapps");
             if (!Directory.Exists(apps)) continue;

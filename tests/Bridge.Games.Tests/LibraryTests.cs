@@ -27,7 +27,7 @@ public class LibraryTests : Harness
     }
 
     [Fact]
-    public async Task SettingChange_Rescans_AndLaunchersOffLeavesASourceOut()
+    public async Task Rescan_OnASettingChangeAndOnCall_AndLaunchersOffLeavesASourceOut()
     {
         Game("Alpha");
         using var back = Open();
@@ -36,6 +36,9 @@ public class LibraryTests : Harness
         Setting("gameFolders", new[] { Path.Combine(Root, "Games") });
         Until(() => { lock (changed) return changed.Contains("games.changed") && changed.Contains("files.shown"); });
         Assert.Equal("folder", (await Named(back, "Alpha")).GetProperty("launcher").GetString());
+        Game("Beta");
+        Assert.Equal(JsonValueKind.Null, (await Call(back, "games.rescan")).ValueKind);
+        await Named(back, "Beta");
 
         Setting("launchersOff", new[] { "folder" });
         Until(() => Games(back).Result.Length == 0);
