@@ -16,16 +16,19 @@ public class ArtFpsTests : Harness
     }
 
     [Fact]
-    public async Task SetArt_TakesSteamGridDbOnly_AndAnEmptyUrlClears()
+    public async Task SetArt_TakesSteamGridDbOnly_AndAnEmptyUrlClears_AndUnusedArtIsTidiedAtStart()
     {
         var id = "folder:" + Game("Alpha");
         var cover = Path.Combine(Root, "Art", "alpha", "cover-1.png");
         Directory.CreateDirectory(Path.GetDirectoryName(cover)!);
         File.WriteAllText(cover, "png");
+        File.WriteAllText(Path.Combine(Root, "Art", "alpha", "cover-0.png"), "never set");
         File.WriteAllText(Path.Combine(Root, "games.json"), JsonSerializer.Serialize(new { choices = new Dictionary<string, object> { [id] = new { cover } } }));
         Setting("gameFolders", new[] { Path.Combine(Root, "Games") });
         using var back = Open();
         Assert.Equal(cover, (await Named(back, "Alpha")).GetProperty("cover").GetString());
+        Until(() => !File.Exists(Path.Combine(Root, "Art", "alpha", "cover-0.png")));
+        Assert.True(File.Exists(cover));
 
         foreach (var url in new[] { "http://cdn2.steamgriddb.com/a.png", "https://steamgriddb.com.example.org/a.png", "https://example.org/a.png" })
             Assert.Equal("Art comes from SteamGridDB only.", (await Assert.ThrowsAsync<Plain>(() => Call(back, "games.setArt", new { id, kind = "cover", url }))).Message);

@@ -166,6 +166,7 @@ public class JobsTests : Harness
         Until(() => File.Exists(frame));
         p.StandardInput.Close();
         Assert.True(p.WaitForExit(10000));
+        p.WaitForExit();   // and stderr read to its end
         Assert.Equal(0, p.ExitCode);
 
         lock (err)
