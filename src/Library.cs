@@ -100,11 +100,8 @@ internal sealed class Library
             try { found.AddRange(scan()); }
             catch (Exception e) { Log.Warn($"games: looking for {launcher} games: {e.Message}"); }
         }
-        lock (_lock)
-        {
-            S.Found = found.DistinctBy(f => f.Id).OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-            Save();
-        }
+        found = found.DistinctBy(f => f.Id).OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+        lock (_lock) { S.Found = found; Save(); }
         Log.Info($"games: {found.Count} found");
         Notify();
     }
@@ -151,10 +148,10 @@ internal sealed class Library
     private IEnumerable<Found> Folders() =>
         from root in Strings("gameFolders")
         where Directory.Exists(root)
-        from dir in Directory.EnumerateDirectories(root)
+        from dir in Directory.EnumerateDirectories(root).Select(Path.GetFullPath)
         let exe = new DirectoryInfo(dir).EnumerateFiles("*.exe").MaxBy(f => f.Length)
         where exe is not null
-        select new Found { Id = "folder:" + Path.GetFullPath(dir), Name = Path.GetFileName(dir), Launcher = "folder", Folder = Path.GetFullPath(dir), Start = exe.FullName };
+        select new Found { Id = "folder:" + dir, Name = Path.GetFileName(dir), Launcher = "folder", Folder = dir, Start = exe.FullName };
 
     private IEnumerable<Found> Custom()
     {
