@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Bridge.Kit.Ipc;
@@ -182,5 +185,61 @@ public class JobsTests : Harness
         var pixels = pam.AsSpan(pam.Length - 116 * 100 * 4);
         Assert.Equal(0, pixels[3]);                                   // the rounded corner is clear
         Assert.Equal(239, pixels[(50 * 116 + 58) * 4 + 3]);           // the middle is solid, without glass
+    }
+
+    [Fact]
+    public void Program_SearchesArt_SetsIt_AndInstallsPresentMon_ThroughTheWebStandIn()
+    {
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "Bridge.Games.slnx"))) repo = Path.GetDirectoryName(repo)!;
+        var config = typeof(JobsTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var ca = Path.Combine(Root, "ca.pem");
+        var web = Process.Start(new ProcessStartInfo("dotnet", ["run", "--project", Path.Combine(repo, "stubs", "WebServices"), "--no-build", "-c", config, "--", $"{port}", ca, "mykey"])
+        { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        try
+        {
+            web.BeginErrorReadLine();
+            Assert.StartsWith("listening", web.StandardOutput.ReadLine());
+            var games = Game("Harbor Lights");
+            File.WriteAllText(Path.Combine(Root, "bridge-games.settings.json"), JsonSerializer.Serialize(new { gameFolders = new[] { Path.GetDirectoryName(games) } }));
+            var psi = new ProcessStartInfo("dotnet", $"\"{typeof(BackEnd).Assembly.Location}\"")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.Environment["BRIDGE_ROOT"] = Root;
+            psi.Environment["HTTPS_PROXY"] = $"http://127.0.0.1:{port}";
+            psi.Environment["SSL_CERT_FILE"] = ca;
+            using var p = Process.Start(psi)!;
+            p.BeginErrorReadLine();
+            var id = 0;
+            JsonElement Ask(string method, object param)
+            {
+                p.StandardInput.WriteLine(JsonSerializer.Serialize(new { id = ++id, method, @params = param }));
+                string line;
+                do line = p.StandardOutput.ReadLine()!; while (!line.StartsWith($"{{\"id\":{id},"));
+                return JsonDocument.Parse(line).RootElement.GetProperty("result");
+            }
+
+            Ask("games.setArtKey", new { key = "mykey" });
+            var game = $"folder:{games}";
+            var art = Ask("games.art", new { id = game, kind = "cover", name = "Harbor Lights" }).GetProperty("results");
+            Assert.Equal(["harbor-lights-grid-660x930", "harbor-lights-grid-600x900"], art.EnumerateArray().Select(a => Path.GetFileNameWithoutExtension(a.GetProperty("url").GetString())));
+            var set = Ask("games.setArt", new { id = game, kind = "cover", url = art[0].GetProperty("url").GetString() });
+            var cover = set.GetProperty("games").EnumerateArray().Single(g => g.GetProperty("id").GetString() == game).GetProperty("cover").GetString()!;
+            Assert.StartsWith(Path.Combine(Root, "Art"), cover);
+            Assert.True(File.Exists(cover));
+            Assert.True(Ask("fps.setup", new { }).GetProperty("installed").GetBoolean());
+            Assert.Equal("MZ\r\nStand-in for PresentMon-2.3.0-x64.exe, served by stubs/WebServices for testing; not PresentMon.\r\n",
+                File.ReadAllText(Path.Combine(Root, "Tools", "PresentMon.exe")));
+            p.StandardInput.Close();
+            Assert.True(p.WaitForExit(10000));
+        }
+        finally
+        {
+            web.Kill(true);
+            web.WaitForExit();
+        }
     }
 }
