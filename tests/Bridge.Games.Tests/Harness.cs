@@ -48,6 +48,13 @@ public abstract class Harness : IDisposable
         return dir;
     }
 
+    /// <summary>Game folders' games, each with a program, and the setting that names their folder.</summary>
+    protected void Folders(params string[] names)
+    {
+        foreach (var n in names) Game(n);
+        Setting("gameFolders", new[] { Path.Combine(Root, "Games") });
+    }
+
     /// <summary>The back end as the host opens it, once its first scan has been saved.</summary>
     internal static BackEnd Open()
     {

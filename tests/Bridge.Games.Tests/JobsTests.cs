@@ -10,10 +10,13 @@ namespace Bridge.Games.Tests;
 
 public class JobsTests : Harness
 {
-    private void Folders(params string[] names)
+    /// <summary>The program as the hub starts it, with its data in Root.</summary>
+    private ProcessStartInfo ProgramStart()
     {
-        foreach (var n in names) Game(n);
-        Setting("gameFolders", new[] { Path.Combine(Root, "Games") });
+        var psi = new ProcessStartInfo("dotnet", $"\"{typeof(BackEnd).Assembly.Location}\"")
+        { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.Environment["BRIDGE_ROOT"] = Root;
+        return psi;
     }
 
     private static async Task<string[]> Search(BackEnd back, string query) =>
@@ -153,9 +156,7 @@ public class JobsTests : Harness
     {
         File.WriteAllText(Path.Combine(Root, "bridge-games.settings.json"), "{\"overlayCorner\":\"bottom-left\",\"overlayGlass\":false}");
         var frame = Path.Combine(Root, "frame.pam");
-        var psi = new ProcessStartInfo("dotnet", $"\"{typeof(BackEnd).Assembly.Location}\"")
-        { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.Environment["BRIDGE_ROOT"] = Root;
+        var psi = ProgramStart();
         psi.Environment["BRIDGE_OVERLAY_TEST"] = "1";
         psi.Environment["BRIDGE_SCREEN"] = frame;
         using var p = Process.Start(psi)!;
@@ -206,9 +207,7 @@ public class JobsTests : Harness
             Assert.StartsWith("listening", web.StandardOutput.ReadLine());
             var games = Game("Harbor Lights");
             File.WriteAllText(Path.Combine(Root, "bridge-games.settings.json"), JsonSerializer.Serialize(new { gameFolders = new[] { Path.GetDirectoryName(games) } }));
-            var psi = new ProcessStartInfo("dotnet", $"\"{typeof(BackEnd).Assembly.Location}\"")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.Environment["BRIDGE_ROOT"] = Root;
+            var psi = ProgramStart();
             psi.Environment["HTTPS_PROXY"] = $"http://127.0.0.1:{port}";
             psi.Environment["SSL_CERT_FILE"] = ca;
             using var p = Process.Start(psi)!;

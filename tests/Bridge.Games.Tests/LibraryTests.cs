@@ -8,9 +8,8 @@ public class LibraryTests : Harness
     [Fact]
     public async Task List_AnswersTheFolderGamesAndCustomLaunchers()
     {
-        Game("Alpha"); Game("Beta");
+        Folders("Alpha", "Beta");
         Directory.CreateDirectory(Path.Combine(Root, "Games", "No program here"));
-        Setting("gameFolders", new[] { Path.Combine(Root, "Games") });
         Setting("customLaunchers", new[] { new { name = "Gamma", path = Path.Combine(Root, "gamma.exe") } });
         using var back = Open();
         var list = await Call(back, "games.list");
@@ -47,8 +46,7 @@ public class LibraryTests : Harness
     [Fact]
     public async Task Set_HidesAGame_KeptAfterARestart()
     {
-        Game("Alpha");
-        Setting("gameFolders", new[] { Path.Combine(Root, "Games") });
+        Folders("Alpha");
         string id;
         using (var back = Open())
         {
