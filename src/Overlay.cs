@@ -55,10 +55,10 @@ internal sealed class Overlay : IDisposable
   void Loop ()
   {
     var instance = GetModuleHandleW (null);
-    // Every message goes straight to the default handling, which is enough for a window that never
-    // paints itself.
-    _proc = (h, m, w, l) => DefWindowProcW (h, m, w, l);
-    // The wndproc does nothing; drawing is UpdateLayeredWindow's job. WS_POPUP,
+    // Every message goes to the default handling, which is enough for a window that never paints
+    // itself; once the window is destroyed the quit message ends the loop below.
+    _proc = (h, m, w, l) => { if (m == WM_DESTROY) PostQuitMessage (0); return DefWindowProcW (h, m, w, l); };
+    // The wndproc only ends the loop; drawing is UpdateLayeredWindow's job. WS_POPUP,
     // owned by nothing, so it stays above the desktop alone.
     var cls = new WNDCLASSEXW
     {
@@ -424,7 +424,7 @@ internal sealed class Overlay : IDisposable
   [DllImport ("gdi32.dll")] static extern nint CreateRectRgn (int l, int t, int r, int b);
   [DllImport ("gdi32.dll")] static extern int CombineRgn (nint dst, nint a, nint b, int mode);
   const int RGN_OR = 2;
-  const int WCA_ACCENT_POLICY = 19, ACCENT_DISABLED = 0, ACCENT_ENABLE_ACRYLICBLURBEHIND = 3;
+  const int WCA_ACCENT_POLICY = 19, ACCENT_DISABLED = 0, ACCENT_ENABLE_ACRYLICBLURBEHIND = 4;
 
   [StructLayout (LayoutKind.Sequential)]
   struct ACCENT_POLICY
@@ -445,7 +445,7 @@ internal sealed class Overlay : IDisposable
   const int DT_LEFT = 0, DT_RIGHT = 2, DT_VCENTER = 4, DT_SINGLELINE = 32;
   const int FW_BOLD = 700, DEFAULT_CHARSET = 1, TRANSPARENT = 1, ANTIALIASED_QUALITY = 4;
   (int W, int H) _glassSize;
-  const int WM_CLOSE = 0x0010;
+  const int WM_CLOSE = 0x0010, WM_DESTROY = 0x0002;
   static readonly nint HWND_TOPMOST = -1;
   const uint SWP_NOMOVE = 0x2, SWP_NOSIZE = 0x1, SWP_NOACTMOVESIZE = SWP_NOMOVE | SWP_NOSIZE | 0x10;
 
@@ -558,6 +558,7 @@ internal sealed class Overlay : IDisposable
   [DllImport ("user32.dll")] static extern bool TranslateMessage (ref MSG m);
   [DllImport ("user32.dll")] static extern nint DispatchMessageW (ref MSG m);
   [DllImport ("user32.dll")] static extern bool PostMessageW (nint h, uint m, nint w, nint l);
+  [DllImport ("user32.dll")] static extern void PostQuitMessage (int code);
   [DllImport ("user32.dll")] static extern bool ShowWindow (nint h, int cmd);
   [DllImport ("user32.dll")] static extern bool SetWindowPos (nint h, nint after, int x, int y, int cx, int cy, uint flags);
   [DllImport ("user32.dll")] static extern nint GetForegroundWindow ();

@@ -32,6 +32,9 @@ internal sealed class Running : IDisposable
     // count a DST change as game time.
     private readonly Dictionary<string, (HashSet<int> Pids, DateTime Since)> _running = new();
     private readonly object _lock = new();
+    // One tick at a time: Close's tick after the kills must not be undone by a timer tick whose
+    // process snapshot was taken before them.
+    private readonly object _ticking = new();
 
     public Running(Library lib)
     {
@@ -51,6 +54,7 @@ internal sealed class Running : IDisposable
 
     private void Tick()
     {
+        lock (_ticking)
         try
         {
             // id + the game's own folder. Trailing separator on the

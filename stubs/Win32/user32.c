@@ -23,6 +23,7 @@ int GetMessageW (void *msg, H h, uint32_t min, uint32_t max) { memset (msg, 0, 4
 BOOL TranslateMessage (const void *msg) { return 1; }
 H DispatchMessageW (const void *msg) { return 0; }
 BOOL PostMessageW (H h, uint32_t m, H w, H l) { return 1; }
+void PostQuitMessage (int code) { }
 BOOL ShowWindow (H h, int cmd) { return 1; }
 BOOL SetWindowPos (H h, H after, int x, int y, int cx, int cy, uint32_t flags) { return 1; }
 BOOL SetWindowCompositionAttribute (H h, void *data) { return 1; }
